@@ -137,7 +137,7 @@ namespace UploadEx
                                     if (httpReq != null)
                                         httpReq.Abort();
                                     _rmsg = -1;
-                                    return;
+                                    throw; //丢失一块即上传失败,不再发送后续块
                                 }
                             };
                             req();

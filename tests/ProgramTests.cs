@@ -84,6 +84,37 @@ namespace UploadEx.Tests
         }
 
         [Fact]
+        public async Task LostLaterChunkReportsMinusOne()
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllBytes(file, new byte[2 * 1024 * 1024 + 1]);
+            string url = FreeUrl();
+            using (HttpListener server = new HttpListener())
+            {
+                server.Prefixes.Add(url);
+                server.Start();
+                Task<Tuple<int, string, string>> run = Task.Run(() => Run(true, url, file, "7", "3"));
+                try
+                {
+                    // the first chunk is answered 100, the second is lost
+                    HttpListenerContext first = await server.GetContextAsync();
+                    first.Request.InputStream.CopyTo(Stream.Null);
+                    first.Response.Close(new byte[] { (byte)'1', (byte)'0', (byte)'0' }, true);
+                    HttpListenerContext second = await server.GetContextAsync();
+                    second.Request.InputStream.CopyTo(Stream.Null);
+                    second.Response.StatusCode = 500;
+                    second.Response.Close();
+
+                    Assert.Equal("SendMessage 1 1407 -1 0\n", (await run).Item2);
+                }
+                finally
+                {
+                    File.Delete(file);
+                }
+            }
+        }
+
+        [Fact]
         public void MainWindowNotOpenFails()
         {
             Tuple<int, string, string> result = Run(false);
