@@ -128,8 +128,7 @@ namespace UploadEx
 
                                         }
                                     }
-                                    var httpRes = (System.Net.HttpWebResponse)response;
-                                    httpRes.Close();
+                                    response.Close();
                                     httpReq.Abort();
                                 }
                                 catch
@@ -164,8 +163,7 @@ namespace UploadEx
             int hWnd = FindWindow(null, "校园广播");
             if (hWnd == 0)
                 throw new Exception("Could not find Main window!");
-            Int64 Int64;
-            Int64 = SendMessage(hWnd, CUSTOM_MESSAGE, new IntPtr(msg), IntPtr.Zero).ToInt64();
+            SendMessage(hWnd, CUSTOM_MESSAGE, new IntPtr(msg), IntPtr.Zero);
         }
     }
 }
