@@ -76,8 +76,6 @@ namespace UploadEx
                 string md5Hash_ = GetMd5Hash(key);
                 byte key_ = System.Text.Encoding.UTF8.GetBytes(md5Hash_.Substring(md5Hash_.Length - 1, 1))[0];//跟加密一样的操作得到相同的key_
 
-                System.Text.StringBuilder Res_ = new System.Text.StringBuilder();//预备一个字符串变量
-
                 byte[] brr = new byte[str_.Length / 3];
 
                 for (int i = 0, j = 0; i < str_.Length; i += 3)        //遍历字符串

@@ -61,8 +61,6 @@ namespace UploadEx
 
                         while ((receivedBytes = file.Read(chunkData, 0, chunkData.Length)) > 0)
                         {
-                            var boundary = "----WebKitFormBoundary" + DateTime.Now.Ticks.ToString("x");
-                            var beginBoundary = Encoding.ASCII.GetBytes("--" + boundary);
                             var guidFileName = System.Guid.NewGuid().ToString();
                             string boundaryStr = "---------------" + DateTime.Now.Ticks.ToString("x");
                             byte[] boundaryBytes = Encoding.ASCII.GetBytes("--" + boundaryStr + "\r\n");
