@@ -26,7 +26,7 @@ namespace UploadEx
             } 
             #endregion
 
-            string str_hppUrl = args[0];
+            string str_httpUrl = args[0];
             string filePath = args[1];
             string str_userID = args[2];
             string folderID = args[3];
@@ -101,7 +101,7 @@ namespace UploadEx
                             ms.Close();
                             Action req = () =>
                             {
-                                var httpReq = System.Net.WebRequest.Create(str_hppUrl) as System.Net.HttpWebRequest;
+                                var httpReq = System.Net.WebRequest.Create(str_httpUrl) as System.Net.HttpWebRequest;
                                 if (httpReq == null)
                                 {
                                     _rmsg = -1;
