@@ -97,10 +97,15 @@ namespace UploadEx.Tests
                 try
                 {
                     // the first chunk is answered 100, the second is lost
-                    HttpListenerContext first = await server.GetContextAsync();
+                    // a program that ends without sending a chunk ends the wait, too
+                    Task<HttpListenerContext> firstRequest = server.GetContextAsync();
+                    Assert.Same(firstRequest, await Task.WhenAny(firstRequest, run));
+                    HttpListenerContext first = await firstRequest;
                     first.Request.InputStream.CopyTo(Stream.Null);
                     first.Response.Close(new byte[] { (byte)'1', (byte)'0', (byte)'0' }, true);
-                    HttpListenerContext second = await server.GetContextAsync();
+                    Task<HttpListenerContext> secondRequest = server.GetContextAsync();
+                    Assert.Same(secondRequest, await Task.WhenAny(secondRequest, run));
+                    HttpListenerContext second = await secondRequest;
                     second.Request.InputStream.CopyTo(Stream.Null);
                     second.Response.StatusCode = 500;
                     second.Response.Close();
